@@ -103,8 +103,9 @@ sealed class PersistenceChannel : ITelemetryChannel, IDisposable
 			// total can still be over the limit when the loop ends.
 			try
 			{
+				var fileSize = file.Length;
 				file.Delete();
-				remainingSize -= file.Length;
+				remainingSize -= fileSize;
 				this.logger.LogWarning("Delete local telemetry file '{name}'", file.Name);
 			}
 			catch (Exception ex)
