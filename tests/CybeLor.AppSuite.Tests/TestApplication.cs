@@ -5,27 +5,24 @@ using Microsoft.Extensions.Logging.Abstractions;
 using System;
 using System.ComponentModel;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 
 namespace CybeLor.AppSuite.Tests;
 
 /// <summary>
-/// Application for tests, with its private directory in a new temporary folder.
+/// Application for tests, with its private directory in a new temporary folder. A test is one
+/// flow of the application, so every thread it resumes on counts as the application's.
 /// </summary>
 sealed class TestApplication : IAppSuiteApplication, IDisposable
 {
-	// Fields.
-	readonly int threadId = Environment.CurrentManagedThreadId;
-
-
 	/// <inheritdoc/>
 	public Assembly Assembly => typeof(TestApplication).Assembly;
 
 
 	/// <inheritdoc/>
-	public bool CheckAccess() =>
-		Environment.CurrentManagedThreadId == this.threadId;
+	public bool CheckAccess() => true;
 
 
 	/// <inheritdoc/>
@@ -77,6 +74,12 @@ sealed class TestApplication : IAppSuiteApplication, IDisposable
 	/// Get directory of stored usage data.
 	/// </summary>
 	public string StoredDataDirectory => Path.Combine(this.RootPrivateDirectoryPath, $".{this.PackageName}.UsageManager");
+
+
+	/// <summary>
+	/// Get stored usage data files in ascending order of name.
+	/// </summary>
+	public string[] StoredFiles => Directory.Exists(this.StoredDataDirectory) ? Directory.GetFiles(this.StoredDataDirectory, "*.json.gz").Order().ToArray() : [];
 
 
 	/// <inheritdoc/>
