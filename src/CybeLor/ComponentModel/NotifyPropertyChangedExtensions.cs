@@ -21,10 +21,6 @@ public static class NotifyPropertyChangedExtensions
 	/// <returns>Task of waiting.</returns>
 	public static async Task WaitForPropertyChangeAsync<T>(this T obj, string propertyName, Func<T, bool> predicate, CancellationToken cancellationToken = default) where T : INotifyPropertyChanged
 	{
-		// check current state
-		if (predicate(obj))
-			return;
-
 		// wait for change
 		var completionSource = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
 		void OnPropertyChanged(object? sender, PropertyChangedEventArgs e)
@@ -35,7 +31,7 @@ public static class NotifyPropertyChangedExtensions
 		obj.PropertyChanged += OnPropertyChanged;
 		try
 		{
-			// the property may have changed before the handler was added
+			// complete at once when the condition already holds
 			if (!predicate(obj))
 				await completionSource.Task.WaitAsync(cancellationToken);
 		}

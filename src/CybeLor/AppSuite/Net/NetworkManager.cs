@@ -59,12 +59,13 @@ public class NetworkManager : INotifyPropertyChanged
 			it.OperationalStatus == OperationalStatus.Up && it.NetworkInterfaceType != NetworkInterfaceType.Loopback);
 
 		// update state
+		var isConnected = primaryInterface is not null;
 		var changedPropertyNames = new List<string>();
 		lock (this.syncLock)
 		{
-			if (this.isNetworkConnected != (primaryInterface is not null))
+			if (this.isNetworkConnected != isConnected)
 			{
-				this.isNetworkConnected = primaryInterface is not null;
+				this.isNetworkConnected = isConnected;
 				changedPropertyNames.Add(nameof(IsNetworkConnected));
 			}
 			var physicalAddress = primaryInterface?.GetPhysicalAddress();
