@@ -243,12 +243,16 @@ public abstract class AzureAppInsightUsageManager : BaseApplicationObject<IAppSu
 			this.Logger.LogWarning("Request to flush deferred because of network connection missing");
 			return;
 		}
-		// Offline at shutdown nothing is sent. Otherwise the flush is marked for the next
-		// reconnect.
+		// Offline at shutdown nothing is sent, but the detached objects are still disposed.
+		// Otherwise the flush is marked for the next reconnect.
 		if (!NetworkManager.Default.IsNetworkConnected)
 		{
 			if (isShutdownStarted)
+			{
 				this.Logger.LogWarning("Shutting down and network connection missing, be sent before app exit may be lost");
+				telemetryChannel?.Dispose();
+				telemetryConfiguration?.Dispose();
+			}
 			else
 			{
 				this.Logger.LogWarning("No network connection");
