@@ -184,7 +184,7 @@ public abstract class AzureAppInsightUsageManager : BaseApplicationObject<IAppSu
 		if (!this.isInitialized)
 			return;
 		TelemetryConfiguration? telemetryConfig;
-		var oldChannel = (PersistenceChannel?)null;
+		PersistenceChannel? oldChannel;
 		lock (this.lockObject)
 		{
 			oldChannel = this.telemetryChannel;
