@@ -556,8 +556,8 @@ public abstract class AzureAppInsightUsageManager : BaseApplicationObject<IAppSu
 		var metricTelemetry = new MetricTelemetry(metricName, value);
 		if (properties is not null)
 		{
-			foreach (var (key, value1) in properties)
-				metricTelemetry.Properties[key] = value1;
+			foreach (var (key, propertyValue) in properties)
+				metricTelemetry.Properties[key] = propertyValue;
 		}
 
 		// log message
